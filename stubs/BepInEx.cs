@@ -17,7 +17,6 @@ namespace BepInEx
 		{
 			this.GUID = GUID;
 			this.Name = Name;
-			this.Version = Version;
 		}
 
 		public string GUID
@@ -26,11 +25,6 @@ namespace BepInEx
 		}
 
 		public string Name
-		{
-			get;
-		}
-
-		public string Version
 		{
 			get;
 		}

@@ -239,8 +239,7 @@ namespace UnityEngine.Rendering
 {
 	public enum ShadowCastingMode
 	{
-		Off,
-		On
+		On = 1
 	}
 }
 
